@@ -1,0 +1,6 @@
+namespace Dramerio.Core.Services;
+
+public interface IIpcService
+{
+    Task StartAsync(CancellationToken cancellationToken);
+}

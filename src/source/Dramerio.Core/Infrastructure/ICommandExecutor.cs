@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace Dramerio.Core.Infrastructure;
+
+public interface ICommandExecutor
+{
+    Task<string> ExecuteAsync(string command, string arguments);
+    Task<string> ExecutePowerShellAsync(string script);
+}
