@@ -9,7 +9,7 @@ namespace Dramerio.Core;
 
 public class AppBootstrap
 {
-    public static IHost CreateHost(string[]? args = null)
+    public static IHost CreateHost(string[]? args = null, Action<IServiceCollection>? configureServices = null)
     {
         var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings
         {
@@ -17,6 +17,7 @@ public class AppBootstrap
             ContentRootPath = AppContext.BaseDirectory
         });
 
+        builder.Logging.ClearProviders();
         builder.Logging.AddSerilog();
 
         var services = builder.Services;
@@ -37,6 +38,7 @@ public class AppBootstrap
         services.AddSingleton<IBackupService, BackupService>();
 
         services.AddHostedService<Worker>();
+        configureServices?.Invoke(services);
 
         return builder.Build();
     }

@@ -8,6 +8,7 @@ internal class Program
 {
     private static async Task Main(string[] args)
     {
+        Log.Logger = new LoggerConfiguration().WriteTo.Console().CreateLogger();
         try
         {
             var host = AppBootstrap.CreateHost(args);

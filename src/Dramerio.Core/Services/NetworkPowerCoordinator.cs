@@ -89,7 +89,7 @@ internal sealed class NetworkPowerCoordinator : INetworkPowerCoordinator
         }
     }
 
-    public Task ApplyAsync(string id) => transaction.ApplyAsync(id, confirmed: true);
+    public Task ApplyAsync(string id) => transaction.ApplyAsync(id, networkInterruptionConfirmed: true);
 
     public Task RestoreAsync(bool confirmed) => transaction.RestoreAsync(confirmed);
 

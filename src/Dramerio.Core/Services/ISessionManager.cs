@@ -1,0 +1,9 @@
+namespace Dramerio.Core.Services;
+
+public interface ISessionManager
+{
+}
+
+public class SessionManager : ISessionManager
+{
+}

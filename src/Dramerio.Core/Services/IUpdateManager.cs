@@ -1,0 +1,9 @@
+namespace Dramerio.Core.Services;
+
+public interface IUpdateManager
+{
+}
+
+public class UpdateManager : IUpdateManager
+{
+}

@@ -1,0 +1,5 @@
+namespace Dramerio.Core.Models;
+
+public sealed class ProtectedSettingsPayload
+{
+}
