@@ -10,14 +10,18 @@ namespace Dramerio.Core.Services;
 /// </summary>
 internal static class ServiceHostPriorityProtection
 {
+    // Start times are compared to the second: off Windows .NET derives them from the boot time, and they drift by
+    // milliseconds from one read to the next.
+    private const string StartTicks = "$ticks = $process.StartTime.ToUniversalTime().Ticks; $ticks = $ticks - ($ticks % 10000000); ";
+
     internal static string CaptureScript(string serviceName)
     {
         var escapedServiceName = serviceName.Replace("'", "''");
         return "$service = Get-CimInstance Win32_Service -Filter 'Name=''" + escapedServiceName + "''' -ErrorAction Stop; " +
             "if (-not $service) { 'missing' } " +
             "elseif ($service.ProcessId -le 0) { 'not-running' } " +
-            "else { $process = Get-Process -Id $service.ProcessId -ErrorAction Stop; " +
-            "'running|' + $process.Id + '|' + $process.StartTime.ToUniversalTime().Ticks + '|' + $process.PriorityClass }";
+            "else { $process = Get-Process -Id $service.ProcessId -ErrorAction Stop; " + StartTicks +
+            "'running|' + $process.Id + '|' + $ticks + '|' + $process.PriorityClass }";
     }
 
     internal static ServiceHostPriorityBackupItem ParseCapture(string serviceName, string output)
@@ -53,8 +57,9 @@ internal static class ServiceHostPriorityProtection
         var priorityClass = Enum.Parse<ProcessPriorityClass>(item.PriorityClass).ToString();
         return "$process = Get-Process -Id " + item.ProcessId.ToString(CultureInfo.InvariantCulture) + " -ErrorAction SilentlyContinue; " +
             "if (-not $process) { 'process-exited' } " +
-            "elseif ($process.StartTime.ToUniversalTime().Ticks -ne " + item.StartTimeUtcTicks.ToString(CultureInfo.InvariantCulture) + ") { 'process-replaced' } " +
+            "else { " + StartTicks +
+            "if ($ticks -ne " + item.StartTimeUtcTicks.ToString(CultureInfo.InvariantCulture) + ") { 'process-replaced' } " +
             "else { $process.PriorityClass = [System.Diagnostics.ProcessPriorityClass]::" + priorityClass + "; $process.Refresh(); " +
-            "if ([string]$process.PriorityClass -eq '" + priorityClass + "') { 'priority-restored' } else { 'priority-unchanged' } }";
+            "if ([string]$process.PriorityClass -eq '" + priorityClass + "') { 'priority-restored' } else { 'priority-unchanged' } } }";
     }
 }
