@@ -78,6 +78,17 @@ public sealed class IpcServiceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AStopThatWouldInterruptTheNetworkAsksForConfirmation()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(_machine.AdapterJournalPath)!);
+        File.WriteAllText(_machine.AdapterJournalPath, "pending");
+
+        var responses = await SendAsync("""{"command":"stop","networkInterruptionConfirmed":false}""");
+
+        Assert.Equal("NETWORK_INTERRUPTION_CONFIRMATION_REQUIRED", responses[0]["errorCode"]!.GetValue<string>());
+    }
+
+    [Fact]
     public async Task PingAndMtuReachTheHost()
     {
         var responses = await SendAsync("""{"command":"ping","host":"localhost"}""", """{"command":"mtu","host":"localhost"}""");
