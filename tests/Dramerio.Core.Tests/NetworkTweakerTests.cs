@@ -114,6 +114,21 @@ public class NetworkTweakerTests
     }
 
     [Fact]
+    public async Task AServiceHostPriorityBackedUpByNameIsPutBackAtStop()
+    {
+        using var machine = new StandInMachine();
+        var backupService = machine.CreateBackupService();
+        await backupService.BackupServiceHostPriorityAsync("Dnscache", machine.Commands);
+        Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.High;
+
+        var reset = await machine.CreateTweaker(backupService).ResetTcpOptimizationsAsync();
+
+        Assert.True(reset.Success, string.Join(" ", reset.Results.Select(result => result.Reason)));
+        Assert.Equal(ProcessPriorityClass.Normal, Process.GetCurrentProcess().PriorityClass);
+        Assert.False(backupService.HasActiveSnapshot);
+    }
+
+    [Fact]
     public async Task AResetWithNothingToUndoReportsTheMissingSnapshotWithoutFailure()
     {
         using var machine = new StandInMachine();

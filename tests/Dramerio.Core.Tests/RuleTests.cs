@@ -21,6 +21,14 @@ public class RuleTests
         Assert.Throws<InvalidOperationException>(() => ServiceHostPriorityProtection.ParseCapture("Dnscache", "Access is denied."));
     }
 
+    [Fact]
+    public async Task APowerShellScriptWithDoubleQuotesReachesTheShellWhole()
+    {
+        using var machine = new StandInMachine();
+
+        Assert.Equal("say \"hi\" \\", await machine.Commands.ExecutePowerShellAsync("'say \"hi\" \\'"));
+    }
+
     [Theory]
     [InlineData("CDPUserSvc_3b7a1", true)]
     [InlineData("OneSyncSvc_ABCDEF12", true)]

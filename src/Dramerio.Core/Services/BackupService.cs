@@ -257,25 +257,11 @@ public class BackupService : IBackupService
                 return;
             }
 
-            var escapedServiceName = EscapePowerShellSingleQuotedString(serviceName);
-            var priorityScript =
-                "$service = Get-CimInstance Win32_Service -Filter 'Name=''" + escapedServiceName + "''' -ErrorAction SilentlyContinue; " +
-                "if (-not $service) { 'missing' } " +
-                "elseif ($service.ProcessId -le 0) { 'not-running' } " +
-                "else { (Get-Process -Id $service.ProcessId -ErrorAction Stop).PriorityClass.ToString() }; " +
-                "exit 0";
+            var priorityScript = ServiceHostPriorityProtection.CaptureScript(serviceName);
 
             var output = await commandExecutor.ExecutePowerShellAsync(priorityScript);
-            var priorityClass = output.Trim();
             _logger.LogInformation("Capturing rollback service-host priority: {Service}", serviceName);
-            var priorityItem = new ServiceHostPriorityBackupItem
-            {
-                ServiceName = serviceName,
-                PriorityClass = priorityClass,
-                WasRunning = !priorityClass.Equals("missing", StringComparison.OrdinalIgnoreCase)
-                    && !priorityClass.Equals("not-running", StringComparison.OrdinalIgnoreCase),
-                CapturedUtc = DateTimeOffset.UtcNow
-            };
+            var priorityItem = ServiceHostPriorityProtection.ParseCapture(serviceName, output.Trim());
             _snapshot.ServiceHostPriorities.Add(priorityItem);
             try
             {
@@ -1255,7 +1241,7 @@ public class BackupService : IBackupService
                     }
                     catch
                     {
-                        return;
+                        // The fallback write failed as well: the original failure is reported below.
                     }
 
                     throw;

@@ -71,9 +71,10 @@ public class NetworkTools(ILogger<NetworkTools> logger) : INetworkTools
                     logger.LogDebug("MTU {Mtu} FAILED ({Status})", current, reply.Status);
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                high = current - 1;
+                logger.LogError(ex, "MTU discovery failed for host {Host}", targetHost);
+                throw;
             }
         }
 

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using System;
+using System.Text.RegularExpressions;
 
 namespace Dramerio.Core.Infrastructure;
 
@@ -65,7 +66,9 @@ public class CommandExecutor : ICommandExecutor
     public async Task<string> ExecutePowerShellAsync(string script)
     {
         string shell = Environment.OSVersion.Platform == PlatformID.Win32NT ? "powershell.exe" : "pwsh";
-        string args = $"-NoProfile -NonInteractive -Command \"{script}\"";
+        // The script is one quoted argument: quotes are escaped, and the backslashes before a quote or the end are doubled.
+        string quotedScript = Regex.Replace(script, @"(\\*)(""|\z)", match => match.Groups[1].Value + match.Groups[1].Value + (match.Groups[2].Length > 0 ? "\\\"" : string.Empty));
+        string args = $"-NoProfile -NonInteractive -Command \"{quotedScript}\"";
         return await ExecuteAsync(shell, args);
     }
 }
