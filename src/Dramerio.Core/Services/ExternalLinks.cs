@@ -65,16 +65,16 @@ namespace Dramerio.Core.Services
             if (!TryGetBrowserUri(uri, out browserUri)) return false;
             if (!IsDramerioSite(browserUri)) return true;
 
-            var logicalUri = new Uri("https://vendor-site.example");
+            var siteUri = new Uri("https://vendor-site.example");
             var targetPath = browserUri.PathAndQuery + browserUri.Fragment;
             if (!string.IsNullOrWhiteSpace(sessionToken) && NeedsAccount(browserUri))
             {
-                browserUri = new Uri(logicalUri, "/login?token=" + Uri.EscapeDataString(sessionToken.Trim()) +
+                browserUri = new Uri(siteUri, "/login?token=" + Uri.EscapeDataString(sessionToken.Trim()) +
                     "&redirect=" + Uri.EscapeDataString(targetPath));
                 return true;
             }
 
-            browserUri = new Uri(logicalUri, targetPath);
+            browserUri = new Uri(siteUri, targetPath);
             return true;
         }
 

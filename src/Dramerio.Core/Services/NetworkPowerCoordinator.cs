@@ -197,8 +197,8 @@ internal static class NetworkPowerSavingInspection
 
         if (!registry.TryGetValue(adapterPath, "NetCfgInstanceId", out object? rediscovered, out RegistryValueKind rediscoveredKind) ||
             rediscoveredKind != RegistryValueKind.String ||
-            rediscovered is not string id2 ||
-            !Guid.TryParse(id2, out Guid actualGuid) ||
+            rediscovered is not string rediscoveredId ||
+            !Guid.TryParse(rediscoveredId, out Guid actualGuid) ||
             actualGuid != selectedGuid)
         {
             throw new InvalidOperationException("The selected adapter changed during inspection.");

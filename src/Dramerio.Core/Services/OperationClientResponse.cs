@@ -53,7 +53,7 @@ internal static class OperationClientResponse
 
     internal static object Stop(ResetExecutionReport report)
     {
-        var rc = new
+        var resetSummary = new
         {
             attempted = report.Attempted,
             succeeded = report.Succeeded,
@@ -61,13 +61,13 @@ internal static class OperationClientResponse
             success = report.Success
         };
         return report.Success
-            ? new { success = "Optimizations Reset", reset_completed = true, reset = rc }
+            ? new { success = "Optimizations Reset", reset_completed = true, reset = resetSummary }
             : new
             {
                 error = "Reset completed with failures. Please try Stop again before closing Dramerio.",
                 errorCode = "DRAMERIO_STOP_INCOMPLETE",
                 reset_completed = false,
-                reset = rc
+                reset = resetSummary
             };
     }
 
