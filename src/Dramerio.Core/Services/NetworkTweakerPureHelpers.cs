@@ -42,8 +42,8 @@ internal static class NetworkTweakerPureHelpers
 
     internal static RegistryValueKind ParseRegistryValueKind(TweakOperation op)
     {
-        var t = (op.RegType ?? string.Empty).Trim().ToLowerInvariant();
-        return t switch
+        var regType = (op.RegType ?? string.Empty).Trim().ToLowerInvariant();
+        return regType switch
         {
             "dword" => RegistryValueKind.DWord,
             "string" => RegistryValueKind.String,
@@ -206,7 +206,7 @@ internal static class NetworkTweakerPureHelpers
             return false;
         }
 
-        if (IsNetworkAdapterPowerSavingValue(valueName ?? string.Empty) && IsTcpipInterfaceTemplatePath((keyPath ?? string.Empty)))
+        if (IsNetworkAdapterPowerSavingValue(valueName ?? string.Empty) && IsTcpipInterfaceTemplatePath(keyPath ?? string.Empty))
         {
             if (adapterClassKeyPaths.Count == 0)
             {
@@ -341,7 +341,7 @@ internal static class NetworkTweakerPureHelpers
         {
             if (!int.TryParse(op.ThrottleRate, NumberStyles.None, CultureInfo.InvariantCulture, out var rate)
                 || rate < 1 || rate > 99
-                || (isThrottlePolicy != true))
+                || !isThrottlePolicy)
             {
                 reason = "QoS throttle does not match the API contract.";
                 return false;
@@ -389,7 +389,7 @@ internal static class NetworkTweakerPureHelpers
                 return false;
             }
 
-            var throttledBits = Math.Max(1L, (long)((decimal)linkSpeed * ((decimal)throttleRate / 100m)));
+            var throttledBits = Math.Max(1L, (long)(linkSpeed * (throttleRate / 100m)));
             commandBuilder.Append($" -ThrottleRateActionBitsPerSecond {throttledBits}");
         }
         commandBuilder.Append($" -DSCPAction {dscpValue}");
